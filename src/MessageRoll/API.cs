@@ -1,4 +1,5 @@
 using System.Text.Json;
+using ControlLibrary;
 using static ControlLibrary.ViewModelBase;
 
 namespace MessageRoll;

@@ -57,6 +57,8 @@ namespace MessageRoll.Properties
     public string WearTrend { get; set; } = string.Empty;
     public int tvBunrui { get; set; } = 0;
     public int tvSelect { get; set; } = 0x01010101;
+    public string TvGArea { get; set; } = "東京";
+    public int TvGuide { get; set; } = 0x_0001;
     public string Interval { get; set; } = "5,5,1,3,60,30,60,30,30,60,60,60";
 
     #endregion
@@ -133,6 +135,8 @@ namespace MessageRoll.Properties
           writer.WriteElementString("Coordinate", $"{Coordinate}");
           writer.WriteElementString("tvBunrui", $"{tvBunrui}");
           writer.WriteElementString("tvSelect", $"{tvSelect}");
+          writer.WriteElementString("TvGArea", $"{TvGArea}");
+          writer.WriteElementString("TvGuide", $"{TvGuide}");
           
           // Each feed writes its own child elements inside the Settings root, before the root is
           // closed.
@@ -426,6 +430,12 @@ namespace MessageRoll.Properties
               break;
             case "tvSelect":
               tvSelect = Libs.CheckValue(reader.ReadString(), tvSelect);
+              break;
+            case "TvGArea":
+              TvGArea = Libs.CheckValue(reader.ReadString(), TvGArea);
+              break;
+            case "TvGuide":
+              TvGuide = Libs.CheckValue(reader.ReadString(), TvGuide);
               break;
             // Each feed reads its own section starting from its start element.
             case "Exchange":

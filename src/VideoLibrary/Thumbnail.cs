@@ -79,10 +79,6 @@ public static class FileThumbnail
                 if (ffmpeg.avcodec_parameters_to_context(codec, stream->codecpar) < 0) return null;
                 if (ffmpeg.avcodec_open2(codec, decoder, null) < 0) return null;
 
-                int height = Math.Max(1, (int)((long)codec->height * width / Math.Max(1, codec->width)));
-                sws = ffmpeg.sws_getContext(codec->width, codec->height, codec->pix_fmt,
-                    width, height, AVPixelFormat.AV_PIX_FMT_BGRA, ffmpeg.SWS_BILINEAR, null, null, null);
-                if (sws == null) return null;
                 frame = ffmpeg.av_frame_alloc();
                 packet = ffmpeg.av_packet_alloc();
                 double timeBase = ffmpeg.av_q2d(stream->time_base);
@@ -100,12 +96,17 @@ public static class FileThumbnail
                     double seconds = (double)target / ffmpeg.AV_TIME_BASE;
                     if (!ReadFrame(format, codec, packet, frame, index, timeBase, seconds)) break;
 
+                    // 幅 width、高さは元の縦横比のまま
+                    int height = Math.Max(1, (int)((long)frame->height * width / Math.Max(1, frame->width)));
+                    sws = ffmpeg.sws_getCachedContext(sws, frame->width, frame->height, (AVPixelFormat)frame->format,
+                        width, height, AVPixelFormat.AV_PIX_FMT_BGRA, ffmpeg.SWS_BILINEAR, null, null, null);
+                    if (sws == null) return null;
                     var pixels = new byte[stride * height];
                     fixed (byte* dst = pixels)
                     {
                         var dstData = new byte*[] { dst, null, null, null };
                         var dstStride = new int[] { stride, 0, 0, 0 };
-                        ffmpeg.sws_scale(sws, frame->data.ToArray(), frame->linesize.ToArray(), 0, codec->height, dstData, dstStride);
+                        ffmpeg.sws_scale(sws, frame->data.ToArray(), frame->linesize.ToArray(), 0, frame->height, dstData, dstStride);
                     }
                     var bmp = BitmapSource.Create(width, height, 96, 96, PixelFormats.Bgra32, null, pixels, stride);
                     bmp.Freeze();

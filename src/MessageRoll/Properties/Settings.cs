@@ -117,6 +117,7 @@ namespace MessageRoll.Properties
           writer.WriteElementString("FrameBox", $"{FrameBox}");
           // Keeps one decimal, so 1.25 is written as 1.3.
           writer.WriteElementString("ImgSize", $"{ImgSize:F1}");
+          writer.WriteElementString("Scale", $"{Scale}");
           writer.WriteElementString("Interval", $"{Interval}");
           writer.WriteElementString("WeatherTab", $"{WeatherTab}");
           writer.WriteElementString("CookpadTab", $"{CookpadTab}");
@@ -343,6 +344,9 @@ namespace MessageRoll.Properties
               break;
             case "ImgSize":
               ImgSize = Libs.CheckValue(reader.ReadString(), ImgSize);
+              break;
+            case "Scale":
+              Scale = Libs.CheckValue(reader.ReadString(), Scale);
               break;
             case "Interval":
               Interval = Libs.CheckValue(reader.ReadString(), Interval);

@@ -3,7 +3,7 @@ namespace MessageRoll.Tests;
 public class FeedTests
 {
     [Fact]
-    public async Task StockdataAdd_KnownUnknownAndDuplicateCodes()
+    public async Task StockdataAddAndDel_KnownUnknownAndDuplicateCodes()
     {
         Pages.Serve(new()
         {
@@ -20,6 +20,9 @@ public class FeedTests
         Assert.Equal(-1, await stock.Add("^DJI"));
         Assert.Single(stock.StockList);
         Assert.False(Stock.isSearch);
+        Assert.Equal(-1, stock.Del("000000"));
+        Assert.Equal(0, stock.Del("998407"));
+        Assert.Empty(stock.StockList);
     }
 
     [Fact]

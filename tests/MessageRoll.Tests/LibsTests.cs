@@ -36,3 +36,22 @@ public class LibsTests
         Assert.Equal("short", Libs.LineBreak("short", 30, 10));
     }
 }
+
+public class CurrentAppTests
+{
+    [Fact]
+    public void CheckCurrent_OneInstancePerName_UntilClosed()
+    {
+        string name = "MessageRollTest" + Guid.NewGuid().ToString("N");
+        var first = new CurrentApp();
+        Assert.True(first.CheckCurrent(name, "", false));
+        Assert.False(new CurrentApp().CheckCurrent(name, "", false));
+        var other = new CurrentApp();
+        Assert.True(other.CheckCurrent(name + "Other", "", false));
+        other.Close();
+        first.Close();
+        var again = new CurrentApp();
+        Assert.True(again.CheckCurrent(name, "", false));
+        again.Close();
+    }
+}

@@ -34,13 +34,13 @@ public class ScreenCapture(string workPath)
     }
 
     /// <summary>
-    /// hwnd を表示している画面の画像。無くて capture なら先に撮る
+    /// hwnd を表示している画面の画像。capture なら今の画面を撮り直す
     /// </summary>
     public bool Search(nint hwnd, out string file, bool capture)
     {
         var screen = Screen.FromHandle(hwnd);
         file = FileName(screen);
-        if (!File.Exists(file) && capture)
+        if (capture)
         {
             try { Capture(screen); } catch (Exception) { }
         }

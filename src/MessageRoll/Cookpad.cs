@@ -100,6 +100,8 @@ public class Cookpad : IAccess<Cookpad.Data>
     {
         // 選択は読み込んだ内容に置き換える
         s_vSelect.Clear();
+        // 空の <Cookpad /> には終了タグが無い
+        if (reader.IsEmptyElement) return;
         while (reader.Read())
         {
             if (reader.NodeType == XmlNodeType.EndElement && reader.Name == "Cookpad")

@@ -16,7 +16,7 @@ public class LibsTests
     }
 
     [Fact]
-    public void CheckValue_ReadsBackWrittenValues_AndKeepsCurrentOtherwise()
+    public void CheckValue_ReadsBackWrittenValues_EmptyStringsToo_AndKeepsCurrentOtherwise()
     {
         Assert.Equal(42, Libs.CheckValue($"{42}", 7));
         Assert.True(Libs.CheckValue($"{true}", false));
@@ -25,7 +25,7 @@ public class LibsTests
         Assert.Equal("text", Libs.CheckValue("text", "old"));
         Assert.Equal(7, Libs.CheckValue("seven", 7));
         Assert.Equal(7, Libs.CheckValue("", 7));
-        Assert.Equal("old", Libs.CheckValue("", "old"));
+        Assert.Equal("", Libs.CheckValue("", "old"));
     }
 
     [Fact]

@@ -20,19 +20,23 @@ public class XmlTests
         return sb.ToString();
     }
 
-    private static void Read(string xml, string name, Action<XmlReader> read)
+    // One reader through the whole file, as Settings.GetSettings hands each section on
+    private static void Read(string xml, params (string name, Action<XmlReader> read)[] sections)
     {
         using var reader = XmlReader.Create(new StringReader(xml));
         while (reader.Read())
         {
-            if (XmlNodeType.Element == reader.NodeType && name == reader.Name) { read(reader); return; }
+            foreach (var (name, read) in sections)
+            {
+                if (XmlNodeType.Element == reader.NodeType && name == reader.Name) read(reader);
+            }
         }
     }
 
     [Fact]
     public void ExchangeMediaAndTwitter_RoundTrip()
     {
-        (Exchange.Money, Exchange.Inverse, Exchange.ExchChart, Exchange.ExchangeName) = (2.5, true, "1d", "USD");
+        (Exchange.Money, Exchange.Inverse, Exchange.ExchChart, Exchange.ExchangeName) = (2.5, true, "", "USD");
         (Media.Media1, Media.MediaMute, Media.MediaName, Media.Snapshot) = (@"C:\v\*.mp4", 30, false, true);
         (Twitter.WordMode, Twitter.KeyWord) = (false, "天気");
         Twitter.WordList.Clear();
@@ -43,11 +47,9 @@ public class XmlTests
         (Media.Media1, Media.MediaMute, Media.MediaName, Media.Snapshot) = ("", -1, true, false);
         (Twitter.WordMode, Twitter.KeyWord) = (true, "x");
         Twitter.WordList.Clear();
-        Read(xml, "Exchange", Exchange.ReadXml);
-        Read(xml, "Media", Media.ReadXml);
-        Read(xml, "Twitter", Twitter.ReadXml);
+        Read(xml, ("Exchange", Exchange.ReadXml), ("Media", Media.ReadXml), ("Twitter", Twitter.ReadXml));
 
-        Assert.Equal((2.5, true, "1d", "USD"), (Exchange.Money, Exchange.Inverse, Exchange.ExchChart, Exchange.ExchangeName));
+        Assert.Equal((2.5, true, "", "USD"), (Exchange.Money, Exchange.Inverse, Exchange.ExchChart, Exchange.ExchangeName));
         Assert.Equal((@"C:\v\*.mp4", 30, false, true), (Media.Media1, Media.MediaMute, Media.MediaName, Media.Snapshot));
         Assert.Equal((false, "天気"), (Twitter.WordMode, Twitter.KeyWord));
         Assert.Equal(["天気", "ニュース"], Twitter.WordList);
@@ -73,10 +75,7 @@ public class XmlTests
         Rurubu.s_vSelect.Clear();
         Tabelog.TabelogType = -1;
         Cookpad.s_vSelect.Add("残り");
-        Read(xml, "Rurubu", Rurubu.ReadXml);
-        Read(xml, "Tabelog", Tabelog.ReadXml);
-        Read(xml, "Cookpad", Cookpad.ReadXml);
-        Read(xml, "Furunavi", Furunavi.ReadXml);
+        Read(xml, ("Rurubu", Rurubu.ReadXml), ("Tabelog", Tabelog.ReadXml), ("Cookpad", Cookpad.ReadXml), ("Furunavi", Furunavi.ReadXml));
 
         Assert.Equal("グルメ", Rurubu.Title);
         Assert.Equal(("ラーメン", "https://r/1"), (Rurubu.s_vSelect.Single().Title, Rurubu.s_vSelect.Single().URL));
@@ -84,5 +83,14 @@ public class XmlTests
         Assert.Equal([("tokyo", "", 0), ("osaka", "A2701/", 1)], Tabelog.Select.Select(l => (l.szCode, l.szCity, l.no)));
         Assert.Equal(["卵", "豆腐"], Cookpad.s_vSelect);
         Assert.Equal(("肉", "/c3"), (Furunavi.s_vSelect.Single().Title, Furunavi.s_vSelect.Single().URL));
+
+        // No food chosen: the empty section must not swallow the one after it
+        Cookpad.s_vSelect.Clear();
+        xml = Write(w => { Cookpad.WriteXml(w); Furunavi.WriteXml(w); });
+        Cookpad.s_vSelect.Add("残り");
+        Furunavi.s_vSelect.Clear();
+        Read(xml, ("Cookpad", Cookpad.ReadXml), ("Furunavi", Furunavi.ReadXml));
+        Assert.Empty(Cookpad.s_vSelect);
+        Assert.Equal("肉", Furunavi.s_vSelect.Single().Title);
     }
 }

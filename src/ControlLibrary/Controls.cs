@@ -27,22 +27,26 @@ public static class DownloadImage
         try
         {
             byte[] data = await Libs.Http.GetByteArrayAsync(url);
-            BitmapImage Create()
-            {
-                var bmp = new BitmapImage();
-                bmp.BeginInit();
-                bmp.CacheOption = BitmapCacheOption.OnLoad;
-                bmp.StreamSource = new MemoryStream(data);
-                bmp.EndInit();
-                bmp.Freeze();
-                return bmp;
-            }
-            return dispatcher == null ? Create() : dispatcher.Invoke(Create);
+            return dispatcher == null ? FromData(data) : dispatcher.Invoke(() => FromData(data));
         }
         catch (Exception)
         {
             return null;
         }
+    }
+
+    /// <summary>
+    /// 画像のバイト列から固定した画像を作る
+    /// </summary>
+    public static BitmapImage FromData(byte[] data)
+    {
+        var bmp = new BitmapImage();
+        bmp.BeginInit();
+        bmp.CacheOption = BitmapCacheOption.OnLoad;
+        bmp.StreamSource = new MemoryStream(data);
+        bmp.EndInit();
+        bmp.Freeze();
+        return bmp;
     }
 }
 

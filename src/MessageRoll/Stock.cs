@@ -1,7 +1,6 @@
 using ControlLibrary;
 using MessageRoll.Properties;
 using SvgConvert;
-using System.IO;
 using System.Net;
 using System.Text;
 using System.Windows.Media;
@@ -87,13 +86,7 @@ public class Stock : IAccess<Stock.Data>
                 if (png == null) return null;
                 data = png.ToArray();
             }
-            var bmp = new BitmapImage();
-            bmp.BeginInit();
-            bmp.CacheOption = BitmapCacheOption.OnLoad;
-            bmp.StreamSource = new MemoryStream(data);
-            bmp.EndInit();
-            bmp.Freeze();
-            return bmp;
+            return DownloadImage.FromData(data);
         }
         catch (Exception)
         {

@@ -156,9 +156,9 @@ public static class ImageSvg
                     using (var bitmap = SKBitmap.Decode(data))
                     {
                         // The pixels are copied into an array, so the source stays valid after the
-                        // bitmap is disposed.
+                        // bitmap is disposed. Decode gives premultiplied alpha, hence Pbgra32.
                         var source = BitmapSource.Create(bitmap.Width, bitmap.Height, 96, 96,
-                            PixelFormats.Bgra32, null, bitmap.GetPixelSpan().ToArray(), bitmap.RowBytes);
+                            PixelFormats.Pbgra32, null, bitmap.GetPixelSpan().ToArray(), bitmap.RowBytes);
                         if (param.imgType == Format.GIF)
                             SaveEncoded(source, imgPath, new GifBitmapEncoder());
                         if (param.imgType == Format.BMP)
@@ -216,7 +216,7 @@ public static class ImageSvg
 
             using var bitmap = SKBitmap.Decode(data);
             return BitmapSource.Create(bitmap.Width, bitmap.Height, 96, 96,
-                PixelFormats.Bgra32, null, bitmap.GetPixelSpan().ToArray(), bitmap.RowBytes);
+                PixelFormats.Pbgra32, null, bitmap.GetPixelSpan().ToArray(), bitmap.RowBytes);
         }
         catch
         {
@@ -231,7 +231,7 @@ public static class ImageSvg
         {
             using var bitmap = SKBitmap.Decode(File.ReadAllBytes(file));
             return BitmapSource.Create(bitmap.Width, bitmap.Height, 96, 96,
-                PixelFormats.Bgra32, null, bitmap.GetPixelSpan().ToArray(), bitmap.RowBytes);
+                PixelFormats.Pbgra32, null, bitmap.GetPixelSpan().ToArray(), bitmap.RowBytes);
         }
         catch
         {

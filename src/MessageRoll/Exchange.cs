@@ -102,7 +102,7 @@ namespace MessageRoll
             new Data {key = "nz", szKey= "NZD", lcid = 5129, szName = $"ニュージーランド・ドル" },
             new Data {key = "sg", szKey= "SGD", lcid = 4100, szName = $"シンガポール・ドル" },
             new Data {key = "th", szKey= "THB", lcid = 1054, szName = $"タイ・バーツ" },
-            new Data {key = "tw", szKey= "TWD", lcid = 3076, szName = $"台湾・ドル" },
+            new Data {key = "tw", szKey= "TWD", lcid = 1028, szName = $"台湾・ドル" },
             new Data {key = "za", szKey= "ZAR", lcid = 7177, szName = $"南アフリカ・ランド" },
             new Data {key = "ca", szKey= "CAD", lcid = 4105, szName = $"カナダ・ドル" },
             new Data {key = "tr", szKey= "TRY", lcid = 1055, szName = $"トルコ・リラ" },
@@ -158,8 +158,8 @@ namespace MessageRoll
         private int _nIndex = 0;
         /// <summary>
         /// Emits at most one lap of the table, capped by Settings.Default.MaxRolls, wrapping from
-        /// the last currency to the first. Returns null on a failed fetch, an unknown ExchangeName
-        /// or cancel.
+        /// the last currency to the first. Returns null on a failed fetch, an unknown ExchangeName,
+        /// a selected currency the page gave no rate for, or cancel.
         /// </summary>
         public virtual async Task<List<Data>?> Access(MainWindow main)
         {
@@ -174,7 +174,7 @@ namespace MessageRoll
 
             // 選択通貨
             var yendata = Array.Find(s_exNames, x => x.szKey == ExchangeName);
-            if (yendata == null)
+            if (yendata == null || 0 == yendata.value)
             {
                 return null;
             }
@@ -185,6 +185,7 @@ namespace MessageRoll
             
             List<Data> vData = [];
             int n = _nIndex;
+            int lap = 0;
             while (true)
             {
                 // 中止指示確認
@@ -193,14 +194,19 @@ namespace MessageRoll
                 // 末尾まで行ったら先頭まで戻る
                 n = (n < nMax) ? n : 0;
 
+                // A whole lap ends the call even when currencies without a rate left it short.
+                if (nMax <= lap++) break;
+
                 // 比較通貨
                 var cValue = s_exNames[n];
+
+                // A currency the page never listed keeps rate 0 and gets no line.
+                if (0 == cValue.value) { ++n; continue; }
 
                 // データー取得
                 var en = cValue.value;
                 // This gives units of the selected currency per one compared unit. For example,
-                // selected USD at 150 and compared EUR at 160 gives 160/150 ≈ 1.0667. A selected
-                // value of 0 makes this infinite, and Convert.ToDecimal then throws.
+                // selected USD at 150 and compared EUR at 160 gives 160/150 ≈ 1.0667.
                 double value = en / yen;
                 var cu2 = CultureInfo.GetCultureInfo(cValue.lcid);
                 Data data = new()

@@ -44,13 +44,18 @@ public partial class FoodSearch : Window
 
     /// <summary>
     /// Blank input is ignored. FoodName is set and the dialog closes with true only when the search
-    /// finds dishes; otherwise a warning is shown and the dialog stays open.
+    /// finds dishes; otherwise a warning is shown and the dialog stays open. The dialog takes no
+    /// input while a search runs, and a dialog closed meanwhile is left as it is.
     /// </summary>
     private async void OKbutton_Click(object sender, RoutedEventArgs e)
     {
         string name = foodName.Text.Trim();
         if (string.IsNullOrEmpty(name)) return;
-        if (!await Cookpad.Search(name))
+        IsEnabled = false;
+        bool found = await Cookpad.Search(name);
+        IsEnabled = true;
+        if (!IsVisible) return;
+        if (!found)
         {
             MsgBox.Show(this, "指定した食材の料理が見つかりません。",
                 Title, MessageBoxButton.OK, MessageBoxImage.Warning);

@@ -115,12 +115,17 @@ namespace MessageRoll
         public virtual async Task<List<Data>?> Access(MainWindow main)
         {
             // 未選択
-            if (s_vSelect.Count == 0) s_vSelect.Add(s_vCategory.First());
+            if (s_vSelect.Count == 0)
+            {
+                // CategoryList found none (e.g. its fetch failed), so there is nothing to request.
+                if (s_vCategory.Count == 0) return null;
+                s_vSelect.Add(s_vCategory.First());
+            }
 
             // 取得件数
             List<Data> vData = [];
             // An empty selection gets the first category, which needs CategoryList to have found
-            // one, since First throws otherwise. The limit is split evenly: MaxRolls 20 over 3
+            // one, as checked above. The limit is split evenly: MaxRolls 20 over 3
             // categories gives 6 each, 18 in all. MaxRolls 2 over 3 gives 1 each, so the total can
             // exceed MaxRolls.
             int maxCount = Math.Max(1, Properties.Settings.Default.MaxRolls / s_vSelect.Count);
@@ -266,9 +271,9 @@ namespace MessageRoll
                                 break;
                             case 2:
                                 {
-                                    Libs.GetText(out string? value, e[n..], "reputation", "\">");
+                                    Libs.GetText(out string? value, e[n..], "reputation-", "\">");
                                     value = value.Replace('-', '.');
-                                    n += e[n..].IndexOf("href=\"");
+                                    n += e[n..].IndexOf("href='");
                                     Libs.GetText(out string? count, e[n..], ">", "<");
                                     // The first character of the score picks one to five stars, so
                                     // a score starting with "3" gives "★★★". Anything else shows

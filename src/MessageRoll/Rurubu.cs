@@ -145,9 +145,13 @@ namespace MessageRoll
 		public virtual async System.Threading.Tasks.Task<List<Data>> Access(MainWindow main)
 		{
 			// With nothing selected the first category is used, so CategoryList must have loaded
-			// at least one entry or First throws.
+			// at least one entry; when its fetch failed there is nothing to request.
 			if (0 == s_vSelect.Count)
 			{
+				if (0 == s_vCategory.Count)
+				{
+					return null;
+				}
 				s_vSelect.Add(s_vCategory.First());
 			}
 			List<Data> vData = [];

@@ -135,6 +135,9 @@ public class Stockdata
 		}
 		catch
 		{
+			// The list in use stays whole although the file was not written.
+			Stock.vStock.Clear();
+			Stock.vStock.AddRange(StockList);
 			return false;
 		}
 		Update = false;
@@ -170,9 +173,10 @@ public class Stockdata
 
 						// 名前
 						bool bSelect = true;
-						// The name runs up to the second comma. With no second comma the entry is
-						// selected; otherwise it is selected only when the rest is exactly "True".
-						int n = str[(nIndex + 1)..].IndexOf(',');
+						// The name runs up to the last comma, so it may hold commas itself. With no
+						// second comma the entry is selected; otherwise it is selected only when the
+						// rest is exactly "True".
+						int n = str[(nIndex + 1)..].LastIndexOf(',');
 						if (0 > n)
 						{
 							strName = str[(nIndex + 1)..];

@@ -145,7 +145,7 @@ namespace MessageRoll
             {
                 var result = await Libs.Http.GetStringAsync(URL);
 
-                // If either marker is missing, nothing is added and only the sort below runs.
+                // If either marker is missing, the defaults are used as on a failed fetch.
                 if (Libs.GetText(out var text, result, @"rsttop-area-search__pref-container", @"rsttop-area-search__morelink"))
                 {
                     string code = string.Empty;
@@ -224,6 +224,10 @@ namespace MessageRoll
                             }
                         }
                     }
+                }
+                else
+                {
+                    s_vLocal = new List<Local>(s_vDefault);
                 }
 
                 //-------------------------------------
@@ -373,9 +377,11 @@ namespace MessageRoll
                     return null;
                 }
 
-                // The top-3 layout is tried first, then the ranked-list layout.
+                // The top-3 layout is tried first, then the ranked-list layout without the
+                // top-3 entries read before it failed.
                 if (!await Analyze(vData, name, result, main))
                 {
+                    vData.Clear();
                     if (!await Standard(vData, name, result, main))
                     {
                         //------------------------
@@ -424,8 +430,11 @@ namespace MessageRoll
                 //-------------------------------------
                 int pos = strData.IndexOf(@"class=""areatop-top3__rst-list clearfix""");
                 // 39 is the length of the marker just searched, so the next search starts after
-                // it. If the marker is missing, pos is -1 and the cut starts 38 characters into
-                // the current text.
+                // it. A page without the marker is not this layout.
+                if (pos < 0)
+                {
+                    return false;
+                }
                 strData = strData.Substring(pos + 39);
 
                 //-------------------------------------

@@ -160,7 +160,8 @@ namespace MessageRoll
                     // 全キーワード取得
                     // 均等にマシンガン出力
                     //---------------------
-                    max = Math.Max(max / WordList.Count, 1);
+                    // An empty history searches nothing.
+                    max = Math.Max(max / Math.Max(WordList.Count, 1), 1);
 
                     foreach (var w in WordList)
                     {

@@ -20,7 +20,16 @@ public static class WebView2Extensions
     {
         var tcs = new TaskCompletionSource<bool>();
         webView.NavigationCompleted += OnNavigationCompleted;
-        webView.CoreWebView2.Navigate(url);
+        try
+        {
+            webView.CoreWebView2.Navigate(url);
+        }
+        catch
+        {
+            // No navigation started, so no completion will come for this handler.
+            webView.NavigationCompleted -= OnNavigationCompleted;
+            throw;
+        }
         return tcs.Task;
         
         void OnNavigationCompleted(object? sender, CoreWebView2NavigationCompletedEventArgs e)

@@ -18,13 +18,13 @@ public static class DataHelper
     /// <returns>List<TData></returns>
     public static async Task<List<TData>?> GetAccessData<T, TData>(MainWindow main) where T : IAccess<TData>, new()
     {
-        // Keeps one accessor per DataType in MessgaData and creates it on first use. When no entry
+        // Keeps one accessor per DataType in MessageData and creates it on first use. When no entry
         // matches, Find returns a default tuple, so Item2 is null.
-        T? get = (T?)main.MessgaData.Find(n => n.Item1 == main.DataType).Item2;
+        T? get = (T?)main.MessageData.Find(n => n.Item1 == main.DataType).Item2;
         if (get == null)
         {
             get = new T();
-            main.MessgaData.Add((main.DataType, get));
+            main.MessageData.Add((main.DataType, get));
         }
         var list = await get.Access(main);
         // Both a null and an empty result become null.

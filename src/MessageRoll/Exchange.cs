@@ -142,7 +142,7 @@ namespace MessageRoll
             foreach (var main in App.WindowData)
             {
                 // 為替
-                var ex = main.MessgaData!.Find(n => n.Item1 == RollType.Exchange).Item2 as Exchange;
+                var ex = main.MessageData!.Find(n => n.Item1 == RollType.Exchange).Item2 as Exchange;
                 // Find yields a default tuple with a null Item2 when a window has no exchange
                 // roll, so such windows are skipped.
                 if (ex != null)

@@ -19,7 +19,7 @@ namespace MessageRoll
 			// Emptying each window's queue makes its next Access rescan the folders.
 			foreach (MainWindow win in App.WindowData)
 			{
-				if (win.MessgaData.Find(n => n.type == RollType.Media).item is Media media)
+				if (win.MessageData.Find(n => n.type == RollType.Media).item is Media media)
 				{
 					media._vBuffer.Clear();
 				}

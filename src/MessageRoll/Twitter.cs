@@ -82,7 +82,7 @@ namespace MessageRoll
             foreach (var win in App.WindowData)
             {
                 // The type pattern skips windows whose entry holds no Twitter instance.
-                var result = win.MessgaData.Find(n => n.Item1 == RollType.Twitter);
+                var result = win.MessageData.Find(n => n.Item1 == RollType.Twitter);
 
                 if (result.Item2 is Twitter twi)
                 {

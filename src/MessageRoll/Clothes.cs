@@ -55,7 +55,7 @@ public class Clothes : IAccess<Clothes.Data>
                 int a = li.IndexOf("<a href=\"");
                 if (a < 0) continue;
                 if (Libs.GetText(out string url, li[a..], "<a href=\"", "\"") && Libs.GetText(out string title, li[a..], ">", "</a>"))
-                    s_vTrend.Add(new Trend { Title = WebUtility.HtmlDecode(Tabelog.go(title).Trim()), URL = url });
+                    s_vTrend.Add(new Trend { Title = WebUtility.HtmlDecode(Tabelog.RemoveTags(title).Trim()), URL = url });
             }
         }
         catch (Exception)

@@ -543,11 +543,11 @@ namespace MessageRoll
 
                     if (Libs.GetText(out text, dt, @"list-rst__area-genre cpy-area-genre"">", "</div"))
                     {
-                        string strArticle = go(text.Trim());
+                        string strArticle = RemoveTags(text.Trim());
 
                         if (Libs.GetText(out text, dt, @"list-rst__pr-title cpy-pr-title"">", "</p"))
                         {
-                            strArticle += "\n" + go(text.Trim());
+                            strArticle += "\n" + RemoveTags(text.Trim());
                         }
 
                         if (Libs.GetText(out text, dt, @"href=""", "</a>"))
@@ -823,7 +823,7 @@ namespace MessageRoll
         /// </summary>
         /// <param name="str">元の文字列</param>
         /// <returns>正規表現処理した結果</returns>
-        internal static string go(string str)
+        internal static string RemoveTags(string str)
         {
             // Text without '<' is returned as is, without running the regex.
             if (str.IndexOf('<') < 0)

@@ -149,7 +149,7 @@ namespace MessageRoll
 			{
 				Data data = new()
 				{
-					szMesg = gj(hj.totalFortune),
+					szMesg = BreakSentences(hj.totalFortune),
 					rank = Rank(hj.totalScore) ?? ""
 				};
 				data.nMode = 1;
@@ -162,7 +162,7 @@ namespace MessageRoll
 			{
 				Data data = new()
 				{
-					szMesg = gj(hj.loveFortune),
+					szMesg = BreakSentences(hj.loveFortune),
 					rank = Rank(hj.loveScore) ?? ""
 				};
 				data.nMode = 2;
@@ -175,7 +175,7 @@ namespace MessageRoll
 			{
 				Data data = new()
 				{
-					szMesg = gj(hj.moneyFortune),
+					szMesg = BreakSentences(hj.moneyFortune),
 					rank = Rank(hj.moneyScore) ?? ""
 				};
 				data.nMode = 3;
@@ -188,7 +188,7 @@ namespace MessageRoll
 			{
 				Data data = new()
 				{
-					szMesg = gj(hj.workFortune),
+					szMesg = BreakSentences(hj.workFortune),
 					rank = Rank(hj.workScore) ?? ""
 				};
 				data.nMode = 4;
@@ -197,17 +197,17 @@ namespace MessageRoll
 			}
 			return true;
 		}
-		internal static string gj(string str)
+		internal static string BreakSentences(string str)
 		{
-			string strdate = string.Empty;
+			string strData = string.Empty;
 			// Text is cut at each 。 and empty pieces are dropped. Each piece is wrapped by
 			// Libs.LineBreak and then gets 。 and a newline back, so text not ending in 。 gains
 			// one.
 			foreach (string s in str.Split(['。'], StringSplitOptions.RemoveEmptyEntries))
 			{
-				strdate += Libs.LineBreak(s, 30, 10) + "。" + "\n";
+				strData += Libs.LineBreak(s, 30, 10) + "。" + "\n";
 			}
-			return strdate;
+			return strData;
 		}
 		#endregion
 		#region 外部アクセス

@@ -248,12 +248,12 @@ namespace MessageRoll
                 {
                     if (Libs.GetText(out var title, str, @"<h1>", "</h1>"))
                     {
-                        string rank = WebUtility.HtmlDecode(title);
+                        string word = WebUtility.HtmlDecode(title);
 
                         // The label is right-aligned to width 2, as in " 3:" and "12:". count only
                         // advances for added entries, so numbering has no gaps.
-                        string rank2 = $"{count,2:d}:";
-                        int lank = 0;
+                        string rank = $"{count,2:d}:";
+                        int trend = 0;
 
                         //-------------------------------
                         // rankの解析を追加 2024/04/28
@@ -263,14 +263,14 @@ namespace MessageRoll
                             // The fill of the change arrow sets the direction: one value gives 1,
                             // the other -1, and anything else 0. Trend turns this into the icon
                             // and brush.
-                            lank = @"#e60013" == fill ? 1 : @"#006621" == fill ? -1 : 0;
+                            trend = @"#e60013" == fill ? 1 : @"#006621" == fill ? -1 : 0;
 
                             //--------------------------
                             // リンクジャンプページ追加
                             //--------------------------
                             if (Libs.GetText(out var url2, str, @"<a href=""", @""""))
                             {
-                                s_vTrend.Add(new Trend(rank2, rank, lank, url2));
+                                s_vTrend.Add(new Trend(rank, word, trend, url2));
                                 count++;
                             }
                         }

@@ -142,10 +142,10 @@ namespace WeatherTrend
             if (!Libs.GetText(out work, tmp, "indexes-icon-box\"", "</div"))
                 return false;
 
-            INFOMATION zekujo = new INFOMATION();
-            if (!Libs.GetText(out zekujo.markUrl, work, "<img src=\"", "\""))
+            INFOMATION info = new INFOMATION();
+            if (!Libs.GetText(out info.markUrl, work, "<img src=\"", "\""))
                 return false;
-            if (!Libs.GetText(out zekujo.index, work, "indexes-telop-0\">", "</span"))
+            if (!Libs.GetText(out info.index, work, "indexes-telop-0\">", "</span"))
                 return false;
 
             int weather = tmp.IndexOf("weather-icon-box\"");
@@ -153,20 +153,20 @@ namespace WeatherTrend
                 return false;
             work = tmp.Substring(weather);
 
-            if (!Libs.GetText(out zekujo.imageUrl, work, "<img src=\"", "\""))
+            if (!Libs.GetText(out info.imageUrl, work, "<img src=\"", "\""))
                 return false;
-            if (!Libs.GetText(out zekujo.forecast, work, "weather-telop\">", "<"))
+            if (!Libs.GetText(out info.forecast, work, "weather-telop\">", "<"))
                 return false;
-            if (!Libs.GetText(out zekujo.hideg, work, "high-temp\">", "<"))
+            if (!Libs.GetText(out info.hideg, work, "high-temp\">", "<"))
                 return false;
-            if (!Libs.GetText(out zekujo.lodeg, work, "low-temp\">", "<"))
+            if (!Libs.GetText(out info.lodeg, work, "low-temp\">", "<"))
                 return false;
-            if (!Libs.GetText(out zekujo.rain, work, "precip\">", "<"))
+            if (!Libs.GetText(out info.rain, work, "precip\">", "<"))
                 return false;
-            if (!Libs.GetText(out zekujo.infom, work, "indexes-telop-1\">", "<"))
+            if (!Libs.GetText(out info.infom, work, "indexes-telop-1\">", "<"))
                 return false;
 
-            vInf.Add(zekujo);
+            vInf.Add(info);
             return true;
         }
 

@@ -153,35 +153,35 @@ namespace WeatherTrend
 	}
 	 public class App
 	{
-		const string urlROOT = "https://tenki.jp";
-		const string urlSTR2 = "https://tenki.jp/forecast/";
+		const string urlRoot = "https://tenki.jp";
+		const string urlStr2 = "https://tenki.jp/forecast/";
 
-		public static string URLROOT => urlROOT;
-		public static string URLSTR2 => urlSTR2;
+		public static string URLROOT => urlRoot;
+		public static string URLSTR2 => urlStr2;
 
-		public static string NO_VALUE => noVALUE;
-		const string noVALUE = "---";
-		public static string MAXTEMP => maxTEMP;
-		const string maxTEMP = "最高気温";
-		public static string MINTEMP => minTEMP;
-		const string minTEMP = "最低気温";
-		public static string TEMPERA => tempERA;
-		const string tempERA = "℃";
-		public static string RAINPAR => rainPAR;
-		const string rainPAR = "降水確率";
-		public static string RAINFAL => ranNFAL;
-		const string ranNFAL = "降水量";
-		public static string PERCENT => perCENT;
-		const string perCENT = "％";
-		public static string MILLIME => milLIME;
-		const string milLIME = "mm";
-		public static string WNSPEED => wnsPEED;
-		const string wnsPEED = "m/s";
+		public static string NO_VALUE => noValue;
+		const string noValue = "---";
+		public static string MAXTEMP => maxTemp;
+		const string maxTemp = "最高気温";
+		public static string MINTEMP => minTemp;
+		const string minTemp = "最低気温";
+		public static string TEMPERA => tempera;
+		const string tempera = "℃";
+		public static string RAINPAR => rainPar;
+		const string rainPar = "降水確率";
+		public static string RAINFAL => rainFal;
+		const string rainFal = "降水量";
+		public static string PERCENT => percent;
+		const string percent = "％";
+		public static string MILLIME => millime;
+		const string millime = "mm";
+		public static string WNSPEED => wnSpeed;
+		const string wnSpeed = "m/s";
 		/// <summary>
 		/// M, d and H are unpadded while mm is padded, so 9:07 prints as 9時07分.
 		/// </summary>
-		public static string RELEASE => relEASE;
-		const string relEASE = "yyyy年M月d日 H時mm分発表";
+		public static string RELEASE => release;
+		const string release = "yyyy年M月d日 H時mm分発表";
 
 		/// <summary>
 		/// Read from MessageRoll.Weather on every access, so nothing is cached here.

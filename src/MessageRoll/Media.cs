@@ -292,16 +292,16 @@ namespace MessageRoll
 					switch (reader.Name)
 					{
 						case "Media1":
-							Media1 = Libs.CheckValue(reader.ReadString(), @Media1);
+							Media1 = Libs.CheckValue(reader.ReadString(), Media1);
 							break;
 						case "Media2":
-							Media2 = Libs.CheckValue(reader.ReadString(), @Media2);
+							Media2 = Libs.CheckValue(reader.ReadString(), Media2);
 							break;
 						case "Media3":
-							Media3 = Libs.CheckValue(reader.ReadString(), @Media3);
+							Media3 = Libs.CheckValue(reader.ReadString(), Media3);
 							break;
 						case "Media4":
-							Media4 = Libs.CheckValue(reader.ReadString(), @Media4);
+							Media4 = Libs.CheckValue(reader.ReadString(), Media4);
 							break;
 						case "MediaMute":
 							MediaMute = Libs.CheckValue(reader.ReadString(), MediaMute);

@@ -219,7 +219,7 @@ namespace MessageRoll
 			int i = strData.IndexOf("p-article p-article-group\"");
 			if (0 > i)
 			{
-				return false; ;
+				return false;
 			}
 			// The text starts at the first marker, so the first split piece is empty. Each later
 			// piece is one article group.

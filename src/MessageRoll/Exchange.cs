@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Xml;
-using static System.Formats.Asn1.AsnWriter;
 using ControlLibrary;
 using SvgConvert;
 using System.Windows.Media.Imaging;

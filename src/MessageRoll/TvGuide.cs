@@ -193,7 +193,7 @@ public class TvGuide : IAccess<TvGuide.Data>
 		items.Add(new ControlLibrary.CheckedListBoxItem
 			(
 				"注目のドラマ",
-				0x_100,
+				0x_0100,
 				0 != (Default.TvGuide & 0x_0100)
 			));
 		items.Add(new ControlLibrary.CheckedListBoxItem
@@ -246,10 +246,8 @@ public class TvGuide : IAccess<TvGuide.Data>
 		Default.TvGuide = 0;
 		foreach (var v in items)
 		{
-			var d = v.ValueMember;
-			if (d is int)
+			if (v.ValueMember is int i)
 			{
-				var i = (int)d;
 				Default.TvGuide |= i;
 			}
 		}

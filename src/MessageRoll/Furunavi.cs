@@ -53,11 +53,8 @@ namespace MessageRoll
             s_vCategory.Clear();
             try
             {
-                // ランキング取得先URL
-                string url = FurunaviURL;
-
                 // HTML取得
-                var strHTML = await Libs.Http.GetStringAsync(url);
+                var strHTML = await Libs.Http.GetStringAsync(FurunaviURL);
 
                 if (!Libs.GetText(out string? strRank, strHTML, "id=\"ranking_category\"", "</ul>")) return;
 
@@ -156,11 +153,8 @@ namespace MessageRoll
             // Returns null on an empty page, an unmatched layout, cancel, or any exception.
             try
             {
-                // ランキング取得先URL
-                string strURL = url;
-
                 // HTML取得
-                var strHTML = await Libs.Http.GetStringAsync(strURL);
+                var strHTML = await Libs.Http.GetStringAsync(url);
                 if (string.IsNullOrEmpty(strHTML)) return null;
 
                 // 解析

@@ -222,9 +222,9 @@ public class Stockdata
 			// file is then rewritten in place as UTF-8.
 			Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
 
-			string a = Path.Combine(App.WorkPath, _strFileName);
-			string s = File.ReadAllText(a, Encoding.GetEncoding("Shift_JIS"));
-			File.WriteAllText(a, s, Encoding.UTF8);
+			string file = Path.Combine(App.WorkPath, _strFileName);
+			string text = File.ReadAllText(file, Encoding.GetEncoding("Shift_JIS"));
+			File.WriteAllText(file, text, Encoding.UTF8);
 		}
 		catch (Exception)
 		{
